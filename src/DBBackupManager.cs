@@ -52,6 +52,7 @@ namespace DBBackupManager
             {"RemoteEnabled","false"}, {"RemoteType","FTP"}, {"RemoteHost",""}, {"RemotePort","21"},
             {"RemoteUser",""}, {"RemotePassEnc",""}, {"RemoteDir",""}, {"RemoteUrl",""}, {"RemoteSecure","false"},
             {"DropboxAppKey",""}, {"DropboxAppSecretEnc",""}, {"DropboxRefreshTokenEnc",""},
+            {"DropboxAuthUrl","https://www.dropbox.com/oauth2/authorize"}, {"DropboxApiUrl","https://api.dropboxapi.com"}, {"DropboxContentUrl","https://content.dropboxapi.com"},
             {"SchedulePassEnc",""},
             {"Encrypt","false"}, {"EncryptPassEnc",""}, {"Checksum","true"}, {"UseVss","false"},
             {"ConsoleUrl","https://platform.vendor.example/app"}, {"DeviceApiKeyEnc",""}
