@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using DBBackupManager;
 using Xunit;
 
@@ -144,5 +146,23 @@ public class SyncTests
 
         Assert.True(SyncEngine.RunJob(j, log.Add)); // history itself is never synced
         Assert.False(Directory.Exists(Path.Combine(j.Left, "_LDS_history")));
+    }
+
+    [Fact]
+    public void SyncWindow_SavesTwoNamedJobs_AndListsThemWhenReopened()
+    {
+        TestEnv.Configure();
+        using (var f = new SyncForm())
+        {
+            f.Show();
+            Func<string, Control> c = n => (Control)typeof(SyncForm).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+            Action<string> press = text => f.Controls.OfType<Button>().Single(b => b.Text == text).PerformClick();
+            c("tName").Text = "Docs"; c("tLeft").Text = "/g1"; press("Enregistrer");
+            press("Nouveau");
+            c("tName").Text = "Photos"; c("tLeft").Text = "/g2"; press("Enregistrer");
+        }
+        Assert.Equal(new[] { "Docs:/g1", "Photos:/g2" }, JobStore.Load().Select(j => j.Name + ":" + j.Left));
+        using (var f = new SyncForm())
+            Assert.Equal(new object[] { "Docs", "Photos" }, ((ListBox)typeof(SyncForm).GetField("lstJobs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)).Items.Cast<object>());
     }
 }

@@ -84,7 +84,7 @@ namespace DBBackupManager
             j.Versioning = cVer.Checked;
             j.Mode = cbMode.SelectedIndex == 1 ? "MirrorLR" : cbMode.SelectedIndex == 2 ? "MirrorRL" : "TwoWay";
             j.Conflict = cbConflict.SelectedIndex == 1 ? "Left" : cbConflict.SelectedIndex == 2 ? "Right" : cbConflict.SelectedIndex == 3 ? "Both" : "Newer";
-            int i = cur; RefreshList(); if (i >= 0 && i < lstJobs.Items.Count) lstJobs.SelectedIndex = i;
+            lstJobs.Items[cur] = j.Name; // sans vider la liste : re-selectionner rappelait SelectJob -> SaveCur sans fin
         }
         void Persist() { JobStore.Save(jobs); }
         void NewJob() { if (cur >= 0) SaveCur(); jobs.Add(new SyncJob()); RefreshList(); lstJobs.SelectedIndex = jobs.Count - 1; Persist(); }
