@@ -69,7 +69,7 @@ namespace DBBackupManager
             }
         }
 
-        public static Dictionary<string, object> Json(string s)
+        static Dictionary<string, object> Json(string s)
         {
             return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(s);
         }
