@@ -18,6 +18,7 @@ namespace DBBackupManager
             int port = Config.GetInt("RemotePort"); if (port <= 0) port = 21;
             baseUrl = "ftp://" + Config.Get("RemoteHost") + ":" + port + "/";
             dir = Config.Get("RemoteDir").Replace('\\', '/').Trim('/');
+            if (dir.Length > 0) dir += "/"; // "" ou "a/b/"
             cred = new NetworkCredential(Config.Get("RemoteUser"), Sec.Unprotect(Config.Get("RemotePassEnc")));
         }
 
@@ -29,7 +30,7 @@ namespace DBBackupManager
             return r;
         }
 
-        string PathOf(string name) { return dir.Length == 0 ? Uri.EscapeDataString(name) : dir + "/" + Uri.EscapeDataString(name); }
+        string PathOf(string name) { return dir + Uri.EscapeDataString(name); }
 
         // Cree RemoteDir niveau par niveau (un dossier deja present n'est pas une erreur).
         public void EnsureDir()
@@ -54,7 +55,7 @@ namespace DBBackupManager
         public List<RemoteItem> List(string prefix)
         {
             var items = new List<RemoteItem>();
-            using (var resp = Req(dir.Length == 0 ? "" : dir + "/", WebRequestMethods.Ftp.ListDirectory).GetResponse())
+            using (var resp = Req(dir, WebRequestMethods.Ftp.ListDirectory).GetResponse())
             using (var rd = new StreamReader(resp.GetResponseStream()))
             {
                 string line;

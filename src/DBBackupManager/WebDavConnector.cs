@@ -16,11 +16,12 @@ namespace DBBackupManager
         {
             root = Config.Get("RemoteUrl").TrimEnd('/') + "/";
             dir = Config.Get("RemoteDir").Replace('\\', '/').Trim('/');
+            if (dir.Length > 0) dir += "/"; // "" ou "a/b/"
             auth = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(
                 Config.Get("RemoteUser") + ":" + Sec.Unprotect(Config.Get("RemotePassEnc"))));
         }
 
-        string Url(string name) { return root + (dir.Length == 0 ? "" : dir + "/") + Uri.EscapeDataString(name); }
+        string Url(string name) { return root + dir + Uri.EscapeDataString(name); }
 
         HttpWebRequest Req(string url, string method)
         {
@@ -58,7 +59,7 @@ namespace DBBackupManager
 
         public List<RemoteItem> List(string prefix)
         {
-            var r = Req(root + (dir.Length == 0 ? "" : dir + "/"), "PROPFIND");
+            var r = Req(root + dir, "PROPFIND");
             r.Headers["Depth"] = "1";
             r.ContentType = "application/xml";
             byte[] body = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><d:propfind xmlns:d=\"DAV:\"><d:prop><d:resourcetype/></d:prop></d:propfind>");
