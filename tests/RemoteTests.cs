@@ -42,17 +42,22 @@ public class RemoteTests
         Config.Save();
         string remote = Path.Combine(Servers, folder, "vl", dir.Substring(3));
         var log = new List<string>();
+        // Not this program's backups, put through the server: retention leaves them alone.
+        var others = new[] { "DB2_20200101_000000.zip", "DBnotes.txt" };
+        var rc = RemoteFactory.From(); rc.EnsureDir();
+        foreach (string o in others) rc.Upload(TestEnv.Write(TestEnv.NewDir(), o, "x"), o);
 
         Assert.True(BackupEngine.RunBackup(log.Add));
         Assert.Contains(log, m => m.StartsWith("Upload distant OK: DB_"));
-        string first = Directory.GetFiles(remote).Select(Path.GetFileName).Single();
+        string first = Directory.GetFiles(remote, "DB_*").Select(Path.GetFileName).Single();
 
         System.Threading.Thread.Sleep(1100); // next backup name is one second later
         Assert.True(BackupEngine.RunBackup(log.Add));
-        Assert.Contains("Retention distante: supprime " + first, log);
-        string second = Directory.GetFiles(remote).Select(Path.GetFileName).Single();
+        Assert.Equal(new[] { "Retention distante: supprime " + first }, log.Where(m => m.StartsWith("Retention distante")));
+        string second = Directory.GetFiles(remote, "DB_*").Select(Path.GetFileName).Single();
         Assert.NotEqual(first, second);
         Assert.Matches(@"^DB_\d{8}_\d{6}\.zip$", second);
+        Assert.Equal(others.Concat(new[] { second }).OrderBy(f => f), Directory.GetFiles(remote).Select(Path.GetFileName).OrderBy(f => f));
     }
 
     [Fact]

@@ -55,7 +55,7 @@ namespace DBBackupManager
                 foreach (Dictionary<string, object> e in (ArrayList)r["entries"])
                 {
                     string name = (string)e["name"];
-                    if ((string)e[".tag"] == "file" && name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                    if ((string)e[".tag"] == "file" && RemoteFactory.IsBackup(name, prefix))
                         items.Add(new RemoteItem { Name = name, Date = RemoteFactory.StampFromName(name) });
                 }
                 if (!(bool)r["has_more"]) return items;

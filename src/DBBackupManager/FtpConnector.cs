@@ -62,7 +62,7 @@ namespace DBBackupManager
                 while ((line = rd.ReadLine()) != null)
                 {
                     string name = line.Trim(); name = name.Substring(name.LastIndexOf('/') + 1);
-                    if (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                    if (RemoteFactory.IsBackup(name, prefix))
                         items.Add(new RemoteItem { Name = name, Date = RemoteFactory.StampFromName(name) });
                 }
             }

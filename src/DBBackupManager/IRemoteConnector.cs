@@ -7,7 +7,7 @@ namespace DBBackupManager
     {
         void EnsureDir();
         void Upload(string localFile, string remoteName);
-        // Fichiers dont le nom commence par prefix ; Date = RemoteFactory.StampFromName(Name).
+        // Sauvegardes de ce programme (RemoteFactory.IsBackup(Name, prefix)) ; Date = RemoteFactory.StampFromName(Name).
         List<RemoteItem> List(string prefix);
         void Delete(string name);
     }

@@ -26,6 +26,13 @@ namespace DBBackupManager
             return DateTime.MinValue;
         }
 
+        // Sauvegarde de ce programme, par la regle du NAS (BackupEngine.ListBackups) : "<prefix>_*.zip" ou "<prefix>_*.zip.enc".
+        public static bool IsBackup(string name, string prefix)
+        {
+            return name.StartsWith(prefix + "_", StringComparison.OrdinalIgnoreCase)
+                && (name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".zip.enc", StringComparison.OrdinalIgnoreCase));
+        }
+
         // Retention distante : on ne touche qu'aux fichiers listes sous le prefixe fourni, par anciennete et par nombre maximal.
         public static void Retention(IRemoteConnector c, string prefix, int days, int max, Action<string> log)
         {

@@ -74,7 +74,7 @@ namespace DBBackupManager
                 if (n.SelectSingleNode(".//d:collection", ns) != null) continue;
                 string href = n.SelectSingleNode("d:href", ns).InnerText.TrimEnd('/');
                 string name = Uri.UnescapeDataString(href.Substring(href.LastIndexOf('/') + 1));
-                if (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                if (RemoteFactory.IsBackup(name, prefix))
                     items.Add(new RemoteItem { Name = name, Date = RemoteFactory.StampFromName(name) });
             }
             return items;
