@@ -145,6 +145,7 @@ namespace DBBackupManager
 
                 log("=== Debut sauvegarde ===");
                 bool remote = Config.GetBool("RemoteEnabled");
+                bool ok = true; // false : une destination demandee n'a pas recu la sauvegarde
 
                 if (Compat.IsNullOrWhiteSpace(source) || !Directory.Exists(source))
                 { log("ERREUR: dossier source introuvable: '" + source + "'"); return false; }
@@ -231,7 +232,7 @@ namespace DBBackupManager
                             log("Upload distant OK: " + artifactName + " (" + sizeMo + " Mo)");
                             RemoteFactory.Retention(rc, prefix, Config.GetInt("RetentionDaysNas"), Config.GetInt("MaxCopiesNas"), log);
                         }
-                        catch (Exception e) { log("ERREUR distant: " + e.Message); }
+                        catch (Exception e) { log("ERREUR distant: " + e.Message); ok = false; }
                     }
 
                     // nettoyage temporaires
@@ -254,6 +255,7 @@ namespace DBBackupManager
                         log("Copie locale (dossier): " + dest);
                     }
                     if (remote) log("(info) La destination distante necessite la compression ZIP : activez 'Compresser en ZIP'.");
+                    if (remote && Compat.IsNullOrWhiteSpace(nas)) ok = false; // rien n'a ete sauvegarde
                 }
 
                 // retention NAS et copie locale
@@ -262,8 +264,8 @@ namespace DBBackupManager
                 if (localCopy && !Compat.IsNullOrWhiteSpace(localPath))
                     ApplyRetention(localPath, Config.GetInt("RetentionDaysLocal"), Config.GetInt("MaxCopiesLocal"), prefix, "LOCAL", log);
 
-                log("=== Sauvegarde terminee avec succes ===");
-                return true;
+                log(ok ? "=== Sauvegarde terminee avec succes ===" : "=== Sauvegarde terminee avec erreurs ===");
+                return ok;
             }
             catch (Exception ex)
             {

@@ -111,5 +111,9 @@ public class BackupTests
         TestEnv.Configure("SourcePath", TestEnv.Source(), "NasPath", "");
         Assert.False(BackupEngine.RunBackup(log.Add));
         Assert.Contains(log, m => m.StartsWith("ERREUR: aucune destination"));
+
+        // The remote only takes a ZIP: without compression nothing is saved anywhere.
+        TestEnv.Configure("SourcePath", TestEnv.Source(), "NasPath", "", "RemoteEnabled", "true", "Compress", "false");
+        Assert.False(BackupEngine.RunBackup(log.Add));
     }
 }

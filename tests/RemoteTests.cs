@@ -61,13 +61,15 @@ public class RemoteTests
     }
 
     [Fact]
-    public void Remote_WrongPasswordIsLogged_AndTheLocalBackupStillSucceeds()
+    public void Remote_WrongPasswordIsLogged_AndFailsTheBackup_ThoughTheNasCopyIsMade()
     {
-        TestEnv.Configure("SourcePath", TestEnv.Source(), "NasPath", TestEnv.NewDir(), "RemoteEnabled", "true", "RemoteType", "WEBDAV",
+        string nas = TestEnv.NewDir();
+        TestEnv.Configure("SourcePath", TestEnv.Source(), "NasPath", nas, "RemoteEnabled", "true", "RemoteType", "WEBDAV",
             "RemoteUrl", "http://127.0.0.1:" + Port("DAV"), "RemoteUser", "vl", "RemotePassEnc", Sec.Protect("faux"));
         var log = new List<string>();
-        Assert.True(BackupEngine.RunBackup(log.Add));
+        Assert.False(BackupEngine.RunBackup(log.Add));
         Assert.Contains(log, m => m.StartsWith("ERREUR distant:"));
+        Assert.Single(Directory.GetFiles(nas, "DB_*.zip"));
     }
 
     [Fact]

@@ -149,6 +149,26 @@ public class SyncTests
     }
 
     [Fact]
+    public void RealTime_SyncsAChangeLeftWaitingByASyncInProgress_OnceItEnds()
+    {
+        TestEnv.Configure();
+        var j = Job("TwoWay");
+        TestEnv.Write(j.Left, "a.txt", "a");
+        JobStore.Save(new List<SyncJob> { j });
+        using (var f = new SyncForm())
+        {
+            Func<string, MethodInfo> m = n => typeof(SyncForm).GetMethod(n, BindingFlags.NonPublic | BindingFlags.Instance);
+            var busy = typeof(SyncForm).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance);
+            busy.SetValue(f, true); // a sync is running when real time starts
+            m("StartRt").Invoke(f, null);
+            busy.SetValue(f, false); // it ends, with no file event after it
+            for (int i = 0; i < 100 && Read(j.Right, "a.txt") == null; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(100); }
+            m("StopRt").Invoke(f, null);
+        }
+        Assert.Equal("a", Read(j.Right, "a.txt"));
+    }
+
+    [Fact]
     public void SyncWindow_SavesTwoNamedJobs_AndListsThemWhenReopened()
     {
         TestEnv.Configure();

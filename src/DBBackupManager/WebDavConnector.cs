@@ -40,8 +40,8 @@ namespace DBBackupManager
                 catch (WebException ex)
                 {
                     // 405 : le dossier existe deja
-                    var hr = ex.Response as HttpWebResponse;
-                    if (hr == null || hr.StatusCode != HttpStatusCode.MethodNotAllowed) throw;
+                    using (var hr = ex.Response as HttpWebResponse)
+                        if (hr == null || hr.StatusCode != HttpStatusCode.MethodNotAllowed) throw;
                 }
             }
         }
@@ -65,7 +65,7 @@ namespace DBBackupManager
             byte[] body = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><d:propfind xmlns:d=\"DAV:\"><d:prop><d:resourcetype/></d:prop></d:propfind>");
             r.ContentLength = body.Length;
             using (var s = r.GetRequestStream()) s.Write(body, 0, body.Length);
-            var doc = new XmlDocument();
+            var doc = new XmlDocument { XmlResolver = null };
             using (var resp = r.GetResponse()) doc.Load(resp.GetResponseStream());
             var ns = new XmlNamespaceManager(doc.NameTable); ns.AddNamespace("d", "DAV:");
             var items = new List<RemoteItem>();
