@@ -145,7 +145,7 @@ namespace DBBackupManager
 
                 log("=== Debut sauvegarde ===");
                 bool remote = Config.GetBool("RemoteEnabled");
-                bool ok = true; // false : une destination demandee n'a pas recu la sauvegarde
+                bool ok = true; // false : l'envoi distant a echoue, ou rien n'a ete sauvegarde
 
                 if (Compat.IsNullOrWhiteSpace(source) || !Directory.Exists(source))
                 { log("ERREUR: dossier source introuvable: '" + source + "'"); return false; }
