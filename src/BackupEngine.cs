@@ -145,7 +145,7 @@ namespace DBBackupManager
 
                 log("=== Debut sauvegarde ===");
                 bool remote = Config.GetBool("RemoteEnabled");
-                bool ok = true; // false : l'envoi distant a echoue, ou rien n'a ete sauvegarde
+                bool ok = true; // false : l'envoi distant a echoue, ou aucune destination (NAS ou distante) n'a recu la sauvegarde
 
                 if (Compat.IsNullOrWhiteSpace(source) || !Directory.Exists(source))
                 { log("ERREUR: dossier source introuvable: '" + source + "'"); return false; }
@@ -255,7 +255,7 @@ namespace DBBackupManager
                         log("Copie locale (dossier): " + dest);
                     }
                     if (remote) log("(info) La destination distante necessite la compression ZIP : activez 'Compresser en ZIP'.");
-                    if (remote && Compat.IsNullOrWhiteSpace(nas)) ok = false; // rien n'a ete sauvegarde
+                    if (remote && Compat.IsNullOrWhiteSpace(nas)) ok = false; // ni NAS ni distant
                 }
 
                 // retention NAS et copie locale
