@@ -154,7 +154,7 @@ namespace DBBackupManager
         }
         void RunAll()
         {
-            if (busy) { if (deb != null) deb.Start(); return; } // temps reel : relancer apres la synchro en cours
+            if (busy) { deb.Start(); return; } // temps reel : relancer apres la synchro en cours
             busy = true;
             new Thread(new ThreadStart(() => { try { SyncEngine.RunAllJobs(new Action<string>(Log)); } catch (Exception ex) { Logger.Write("[SYNC] ERREUR INATTENDUE (evitee): " + ex); } finally { busy = false; } })) { IsBackground = true }.Start();
         }
