@@ -40,7 +40,7 @@ namespace DBBackupManager
             {
                 p += part + "/";
                 try { using (Req(p, WebRequestMethods.Ftp.MakeDirectory).GetResponse()) { } }
-                catch (WebException) { }
+                catch (WebException ex) { if (ex.Response != null) ex.Response.Close(); }
             }
         }
 
